@@ -1,0 +1,11 @@
+using System;
+
+namespace Zalterix.ZalterixDeviceService
+{
+	public interface IDecoder
+	{
+		object decode(System.IO.Stream source);
+
+		object decode(Byte[] packet);
+	}
+}

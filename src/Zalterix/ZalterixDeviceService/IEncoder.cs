@@ -1,0 +1,9 @@
+using System;
+
+namespace Zalterix.ZalterixDeviceService
+{
+	public interface IEncoder
+	{
+		Byte[] encode(Object o);
+	}
+}
