@@ -227,6 +227,7 @@ namespace Zalterix.ZalterixDeviceService
 		{
 			if(this.m_tCPClient != null)
 			{
+				this.m_tCPClient.Close();
 				this.m_tCPClient = null;
 			}
 

@@ -54,17 +54,18 @@ namespace Zalterix.ZalterixDeviceService
 		public static byte[] nextTokenDelimiter(System.IO.Stream input)
 		{
 			string sregex = @"BEGIN_MESSAGE.*?END_MESSAGE";
+			long start = input.Position;
 
 			//Check for empty input array or for empty stream
 			if (input.ReadByte() == -1)
 			{
 				return null;
 			}
-			input.Position = 0;
+			input.Position = start;
 
 			Regex r = new Regex(sregex, RegexOptions.Singleline);
-			byte[] btemp = new byte[input.Length];
-			input.Read(btemp, 0, (int)input.Length);
+			byte[] btemp = new byte[input.Length - start];
+			input.Read(btemp, 0, btemp.Length);
 			string stemp = System.Text.Encoding.UTF8.GetString(btemp);
 
 			Match m = r.Match(stemp);
@@ -77,13 +78,13 @@ namespace Zalterix.ZalterixDeviceService
 				//cut message from whole byte array
 				System.Array.Copy(btemp, m.Index, packet, 0, messageLength);
 
-				input.Position = (long)(m.Index + m.Length);
+				input.Position = start + m.Index + m.Length;
 				return packet;
 
 			}
 			else
 			{
-				input.Position = 0;
+				input.Position = start;
 				return null;
 			}
 		}

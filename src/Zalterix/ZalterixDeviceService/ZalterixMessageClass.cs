@@ -46,7 +46,7 @@ namespace Zalterix.ZalterixDeviceService
 		}
 
 
-		private string m_data;
+		private string m_data = "";
 		public string Data
 		{
 			get
