@@ -41,7 +41,7 @@ public class CodecTests
 	[Fact]
 	public void NextTokenCutsMessagesOutOfABufferInTurn()
 	{
-		string first = Encode("SetProperty", "Speed", "10");
+		string first = Encode("SetProperty", "Place", "Zürich");
 		string second = Encode("GetValues", "Temp", "");
 		string buffer = first + second;
 		ZalterixFramer framer = new ZalterixFramer();
@@ -55,7 +55,7 @@ public class CodecTests
 	[Fact]
 	public void NextTokenReadsMessagesOutOfAStreamInTurn()
 	{
-		string first = Encode("SetProperty", "Speed", "10");
+		string first = Encode("SetProperty", "Place", "Zürich");
 		string second = Encode("SetProperty", "Temp", "20");
 		MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(first + second));
 		ZalterixFramer framer = new ZalterixFramer();

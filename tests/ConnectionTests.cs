@@ -27,16 +27,17 @@ public class ConnectionTests
 		new Thread(() => DeviceService.Serve(listener)) { IsBackground = true }.Start();
 		TDServiceConnection connection = new TDServiceConnection();
 		List<string> events = new List<string>();
+		string device = new string('€', 20);
 		connection.MessageEvent += (sender, ea) => events.Add(ea.Message.MessageType + " " + ea.Message.MessageName + " " + ea.Message.Data);
 
 		Assert.True(connection.OpenTCPIPConnection("localhost", Port(listener)));
 		Assert.Equal("Tester", connection.Init("Tester"));
-		Assert.Equal("Device1", connection.Connect("Device1"));
+		Assert.Equal(device, connection.Connect(device));
 		Assert.Equal("10", connection.SetProperty("Speed", "10"));
 		Assert.Equal("10", connection.GetProperty("Speed"));
 		Assert.Equal("", connection.GetValues("Temp"));
 		Assert.Equal("", connection.Disconnect());
-		Assert.Equal(new[] { "Init Init Tester", "Connect Connect Device1", "SetProperty Speed 10", "GetProperty Speed 10", "GetValues Temp ", "Disconnect Disconnect " }, events);
+		Assert.Equal(new[] { "Init Init Tester", "Connect Connect " + device, "SetProperty Speed 10", "GetProperty Speed 10", "GetValues Temp ", "Disconnect Disconnect " }, events);
 	}
 
 	[Fact]
@@ -52,7 +53,7 @@ public class ConnectionTests
 	}
 
 	[Fact]
-	public void RequestTimesOutWhenTheServiceDoesNotAnswer()
+	public void RequestTimesOutOnlyWhenTheServiceDoesNotAnswer()
 	{
 		TcpListener listener = Listen();
 		TDServiceConnection connection = new TDServiceConnection();
@@ -60,6 +61,14 @@ public class ConnectionTests
 
 		Assert.True(connection.OpenTCPIPConnection("localhost", Port(listener)));
 		Assert.StartsWith("Error: 0x00001101", connection.SetProperty("Speed", "10"));
+
+		using(Socket peer = listener.AcceptSocket())
+		{
+			ZalterixEncoder encoder = new ZalterixEncoder();
+			peer.Send(encoder.encode(new ZalterixMessage("SetProperty", "Speed", "10")));
+			peer.Send(encoder.encode(new ZalterixMessage("GetValues", "Temp", "21")));
+			Assert.Equal("10", connection.SetProperty("Speed", "10"));
+		}
 	}
 
 	[Fact]

@@ -61,6 +61,7 @@ namespace Zalterix.ZalterixDeviceService
 		private Timer m_tmrTimeout;
 
 		private string m_buffer = "";
+		private System.Text.Decoder m_decoder = System.Text.Encoding.UTF8.GetDecoder();
 		private int m_timeOutInterval = 5000;
 		private string m_hostName = "localhost";
 		private int m_port = 20102;
@@ -192,7 +193,9 @@ namespace Zalterix.ZalterixDeviceService
 				{
 
 					buffersize = m_netStream.Read(messages, 0, messages.Length);
-                    myCompleteMessage.Append(System.Text.Encoding.UTF8.GetString(messages, 0, buffersize));
+					char[] chars = new char[this.m_decoder.GetCharCount(messages, 0, buffersize)];
+					this.m_decoder.GetChars(messages, 0, buffersize, chars, 0);
+                    myCompleteMessage.Append(chars);
 
 				}
 
@@ -239,10 +242,9 @@ namespace Zalterix.ZalterixDeviceService
 
 		private void RaiseMessage(ZalterixMessage msg)
 		{
-			this.m_lastMessage = msg;
-
 			if(this.m_waitForType.ToUpper() == msg.MessageType.ToUpper() && this.m_waitForName.ToUpper() == msg.MessageName.ToUpper())
 			{
+				this.m_lastMessage = msg;
 				this.m_waitForData = msg.Data;
 				RaiseMessageEvent(new ZalterixMessageEventArgs(msg));
 			}

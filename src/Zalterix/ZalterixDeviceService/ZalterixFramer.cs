@@ -28,7 +28,7 @@ namespace Zalterix.ZalterixDeviceService
 			System.IO.MemoryStream ms = new System.IO.MemoryStream(btemp);
 			byte[] bresult = ZalterixFramer.nextTokenDelimiter(ms);
 
-			input = input.Substring((int)ms.Position);
+			input = System.Text.Encoding.UTF8.GetString(btemp, (int)ms.Position, btemp.Length - (int)ms.Position);
 
 			if (bresult == null)
 			{
@@ -72,13 +72,14 @@ namespace Zalterix.ZalterixDeviceService
 
 			if(m.Success)
 			{
-				int messageLength = m.Length;
+				int index = System.Text.Encoding.UTF8.GetByteCount(stemp.Substring(0, m.Index));
+				int messageLength = System.Text.Encoding.UTF8.GetByteCount(m.Value);
 				byte[] packet = new byte[messageLength];
 
 				//cut message from whole byte array
-				System.Array.Copy(btemp, m.Index, packet, 0, messageLength);
+				System.Array.Copy(btemp, index, packet, 0, messageLength);
 
-				input.Position = start + m.Index + m.Length;
+				input.Position = start + index + messageLength;
 				return packet;
 
 			}
