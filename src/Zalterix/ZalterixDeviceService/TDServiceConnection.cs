@@ -55,7 +55,7 @@ namespace Zalterix.ZalterixDeviceService
 
 		#region Private member
 
-		private TcpClient m_tCPClient;
+		private TcpClient m_tcpClient;
 		private NetworkStream m_netStream;
 		private Timer m_tmrTCPIP;
 		private Timer m_tmrTimeout;
@@ -144,10 +144,10 @@ namespace Zalterix.ZalterixDeviceService
 
 				//connect tpc socket
 
-				this.m_tCPClient = new TcpClient(m_hostName, m_port);
+				this.m_tcpClient = new TcpClient(m_hostName, m_port);
 
 				//get networkstream
-				m_netStream = m_tCPClient.GetStream();
+				m_netStream = m_tcpClient.GetStream();
 
 				//create timer
 				this.m_tmrTCPIP = new Timer();
@@ -164,7 +164,7 @@ namespace Zalterix.ZalterixDeviceService
 				return false;
 			}
 			
-			return this.m_tCPClient.Connected;
+			return this.m_tcpClient.Connected;
 		}
 
 		private void m_tmrTimeout_Tick(object sender, EventArgs e)
@@ -177,7 +177,7 @@ namespace Zalterix.ZalterixDeviceService
 			byte[] messages = new byte[32];
 			int buffersize;
 
-			if(m_tCPClient == null || !m_tCPClient.Connected)
+			if(m_tcpClient == null || !m_tcpClient.Connected)
 			{
 				return;
 			}
@@ -228,10 +228,10 @@ namespace Zalterix.ZalterixDeviceService
 
 		public bool CloseTCPIPConnection()
 		{
-			if(this.m_tCPClient != null)
+			if(this.m_tcpClient != null)
 			{
-				this.m_tCPClient.Close();
-				this.m_tCPClient = null;
+				this.m_tcpClient.Close();
+				this.m_tcpClient = null;
 			}
 
 			return true;
@@ -266,7 +266,7 @@ namespace Zalterix.ZalterixDeviceService
 
 		public void SendMessage(string type, string name, string data)
 		{
-			if(this.m_tCPClient != null && this.m_tCPClient.Connected)
+			if(this.m_tcpClient != null && this.m_tcpClient.Connected)
 			{
 				System.Threading.Thread.Sleep(100);
 
@@ -317,7 +317,7 @@ namespace Zalterix.ZalterixDeviceService
 
 		private string WaitForMessage(string type, string name, string data)
 		{
-			if(this.m_tCPClient != null && this.m_tCPClient.Connected)
+			if(this.m_tcpClient != null && this.m_tcpClient.Connected)
 			{
 				InitWaitFor(type, name);
 				SendMessage(type, name, data);
