@@ -174,8 +174,8 @@ namespace Zalterix.ZalterixDeviceService
 
 		private void m_tmrTCPIP_Tick(object sender, System.EventArgs e)
 		{
-			byte[] messages = new byte[32];
-			int buffersize;
+			byte[] chunk = new byte[32];
+			int bytesRead;
 
 			if(m_tcpClient == null || !m_tcpClient.Connected)
 			{
@@ -192,9 +192,9 @@ namespace Zalterix.ZalterixDeviceService
 				while(m_netStream.DataAvailable)
 				{
 
-					buffersize = m_netStream.Read(messages, 0, messages.Length);
-					char[] chars = new char[this.m_decoder.GetCharCount(messages, 0, buffersize)];
-					this.m_decoder.GetChars(messages, 0, buffersize, chars, 0);
+					bytesRead = m_netStream.Read(chunk, 0, chunk.Length);
+					char[] chars = new char[this.m_decoder.GetCharCount(chunk, 0, bytesRead)];
+					this.m_decoder.GetChars(chunk, 0, bytesRead, chars, 0);
                     myCompleteMessage.Append(chars);
 
 				}
@@ -205,15 +205,15 @@ namespace Zalterix.ZalterixDeviceService
 				this.m_buffer = this.m_buffer.Trim();
 
 				ZalterixFramer framer = new ZalterixFramer();
-				string teststring = "";
+				string packet = "";
 
 				do
 				{
-					teststring = framer.nextToken(ref m_buffer);
-					if(teststring.Length > 0)
+					packet = framer.nextToken(ref m_buffer);
+					if(packet.Length > 0)
 					{
 						ZalterixDecoder decoder = new ZalterixDecoder();
-						ZalterixMessage tm = (ZalterixMessage)decoder.decode(System.Text.Encoding.UTF8.GetBytes(teststring));
+						ZalterixMessage tm = (ZalterixMessage)decoder.decode(System.Text.Encoding.UTF8.GetBytes(packet));
 						
 						if(tm != null)
 						{
@@ -221,7 +221,7 @@ namespace Zalterix.ZalterixDeviceService
 						}
 					}
 
-				} while(teststring.Length > 0);
+				} while(packet.Length > 0);
 
 			}
 		}
@@ -273,9 +273,9 @@ namespace Zalterix.ZalterixDeviceService
 				ZalterixMessage tm = new ZalterixMessage(type, name, data);
 				ZalterixEncoder encoder = new ZalterixEncoder();
 				
-				byte[] btest = encoder.encode(tm);
+				byte[] packet = encoder.encode(tm);
 
-				m_netStream.Write(btest, 0, btest.Length);
+				m_netStream.Write(packet, 0, packet.Length);
 			}
 		}
 
