@@ -22,9 +22,9 @@ namespace Zalterix.ZalterixDeviceService
 			return this.decode(buffer);
 		}
 
-		public object decode(byte[] package)
+		public object decode(byte[] packet)
 		{
-			string str = System.Text.Encoding.UTF8.GetString(package);
+			string str = System.Text.Encoding.UTF8.GetString(packet);
 
 			Regex reg1 = new Regex("TYPE: .*");
 			Regex reg2 = new Regex("NAME: .*");
